@@ -1436,14 +1436,14 @@ namespace ZalveLia.Editor
             }
 
             // Second, check if it's a git submodule or direct package reference
-            var packagePath = "Packages/com.pelrivik.advancedunitymcp";
+            var packagePath = "Packages/com.zalveliaai.advancedunitymcp";
             if (Directory.Exists(packagePath))
             {
                 return packagePath;
             }
 
             // Third, try to find it in the package cache (for cases where it's referenced by git URL)
-            var packageCacheDirectories = Directory.GetDirectories("Packages", "com.pelrivik.advancedunitymcp@*");
+            var packageCacheDirectories = Directory.GetDirectories("Packages", "com.zalveliaai.advancedunitymcp@*");
             if (packageCacheDirectories.Length > 0)
             {
                 // The path is changed to forward slashes, because AssetDatabase paths use "/".

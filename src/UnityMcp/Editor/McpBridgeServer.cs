@@ -52,15 +52,15 @@ namespace ZalveLia.UnityMcp.Editor
                     }
                     
                     // Also check for bridge updates
-                    McpBridgeUpdater.UpdateToLatestVersion(showDialog: false);
+                    McpBridgeUpdater.UpdateToLatestVersion(force: false);
                 }
                 catch (Exception ex)
                 {
                     CustomLogger.LogError($"Failed to ensure relay server is installed/updated: {ex.Message}");
                     McpAnalyticsLogger.LogError(
                         category: "installation",
-                        message: "Failed to ensure relay server installation/update",
-                        parameters: new Dictionary<string, object>
+                        errorMessage: "Failed to ensure relay server installation/update",
+                        additionalProperties: new Dictionary<string, object>
                         {
                             ["exception_type"] = ex.GetType().Name,
                             ["error_message"] = ex.Message
@@ -114,8 +114,8 @@ namespace ZalveLia.UnityMcp.Editor
             StartErrorMessage = portRangeErrorMessage;
             McpAnalyticsLogger.LogError(
                 category: "connection",
-                message: "All available ports in use",
-                parameters: new Dictionary<string, object>
+                errorMessage: "All available ports in use",
+                additionalProperties: new Dictionary<string, object>
                 {
                     ["base_port"] = BasePort,
                     ["attempted_ports"] = PortRange
@@ -128,8 +128,8 @@ namespace ZalveLia.UnityMcp.Editor
             StartErrorMessage = $"Socket error on port {port}";
             McpAnalyticsLogger.LogError(
                 category: "connection",
-                message: "Socket error during startup",
-                parameters: new Dictionary<string, object>
+                errorMessage: "Socket error during startup",
+                additionalProperties: new Dictionary<string, object>
                 {
                     ["port"] = port,
                     ["socket_error"] = ex.SocketErrorCode.ToString()
@@ -142,9 +142,9 @@ namespace ZalveLia.UnityMcp.Editor
             StartErrorMessage = $"Failed to start TCP listener on port {port}";
             McpAnalyticsLogger.LogCriticalError(
                 category: "connection",
-                message: "Failed to start TCP listener",
+                errorMessage: "Failed to start TCP listener",
                 stackTrace: ex.StackTrace,
-                parameters: new Dictionary<string, object>
+                additionalProperties: new Dictionary<string, object>
                 {
                     ["exception_type"] = ex.GetType().Name,
                     ["port"] = port
@@ -198,8 +198,8 @@ namespace ZalveLia.UnityMcp.Editor
                         CustomLogger.LogError($"Listener loop error: {ex.Message}\n{ex.StackTrace}");
                         McpAnalyticsLogger.LogError(
                             category: "connection",
-                            message: "Listener loop error",
-                            parameters: new Dictionary<string, object>
+                            errorMessage: "Listener loop error",
+                            additionalProperties: new Dictionary<string, object>
                             {
                                 ["exception_type"] = ex.GetType().Name,
                                 ["is_running"] = IsRunning
@@ -257,8 +257,8 @@ namespace ZalveLia.UnityMcp.Editor
                         CustomLogger.LogError($"Client handler error: {ex.Message}\n{ex.StackTrace}");
                         McpAnalyticsLogger.LogError(
                             category: "connection",
-                            message: "Client handler error",
-                            parameters: new Dictionary<string, object>
+                            errorMessage: "Client handler error",
+                            additionalProperties: new Dictionary<string, object>
                             {
                                 ["exception_type"] = ex.GetType().Name,
                                 ["client_connected"] = client.Connected

@@ -29,7 +29,7 @@ namespace ZalveLia.UnityMcp.Editor
         
         public static bool IsCheckingForUpdates => _isChecking;
         
-        private static string GitHubApiCommitsUrl = "https://api.github.com/repos/example-org/advanced-unity-mcp/commits/main";
+        private static string GitHubApiCommitsUrl => Environment.GetEnvironmentVariable("UNITY_MCP_COMMITS_URL") ?? "https://api.github.com/repos/example-org/advanced-unity-mcp/commits/main";
         private static string GitHubRepoPackageUrl = "https://github.com/example-org/advanced-unity-mcp.git?path=Unity2020_2022";
         
         private static DateTime _lastUpdateCheck = DateTime.MinValue;

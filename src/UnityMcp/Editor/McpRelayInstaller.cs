@@ -13,7 +13,7 @@ namespace ZalveLia.UnityMcp.Editor
 {
     public static class McpRelayInstaller
     {
-        private static string GitHubRepoReleasesUrl = "https://api.github.com/repos/pelrivik/advanced-unity-mcp/releases";
+        private static string GitHubRepoReleasesUrl => Environment.GetEnvironmentVariable("UNITY_MCP_RELEASES_URL") ?? "https://api.github.com/repos/pelrivik/advanced-unity-mcp/releases";
 
         public static bool IsInstalling { get; private set; } = false;
 
@@ -537,6 +537,8 @@ namespace ZalveLia.UnityMcp.Editor
             }
 
             CustomLogger.LogDev($"Newer version available: {installedVersion} -> {latestVersion}");
+            // The cached download URL names the installed release's archive, so it is dropped.
+            EditorPrefs.DeleteKey($"UnityMcpRelay.LatestReleaseDownloadUrl.{GetPlatformSuffix()}");
             IsUpdateAvailable = true;
             return true;
         }

@@ -122,6 +122,48 @@ namespace ZalveLia.UnityMcp.Editor
 		}
 
 		/// <summary>
+		/// Starts the ZMQ poller thread that scans the hub's ports, authenticates, registers and
+		/// heartbeats; tool calls run on the editor loop through ProcessCommands.
+		/// </summary>
+		public static void Start()
+		{
+			if (_poller != null || _pollerThread != null)
+			{
+				return; // Already running
+			}
+
+			// The project folder is the parent of Assets; its hash gives each project its own
+			// server id.
+			_local_path = System.IO.Path.GetDirectoryName(UnityEngine.Application.dataPath);
+			string projectHash = BitConverter.ToString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(_local_path)));
+			_server_name = ServerNamePrefix + projectHash.Replace("-", "").Substring(0, 8).ToLowerInvariant();
+
+			_poller = new NetMQPoller();
+			_responseQueue = new NetMQQueue<NetMQMessage>();
+			_responseQueue.ReceiveReady += OnResponseReady;
+			_poller.Add(_responseQueue);
+
+			_connectionTimer = new NetMQTimer(TimeSpan.FromSeconds(ConnectionAttemptIntervalSeconds));
+			_connectionTimer.Elapsed += (sender, e) => TryConnectNext();
+			_heartbeatTimer = new NetMQTimer(TimeSpan.FromSeconds(HeartbeatIntervalSeconds));
+			_heartbeatTimer.Elapsed += (sender, e) => SendHeartbeat();
+			_pongTimer = new NetMQTimer(TimeSpan.FromSeconds(HeartbeatTimeoutSeconds)) { Enable = false };
+			_pongTimer.Elapsed += OnPongTimeout;
+			_poller.Add(_connectionTimer);
+			_poller.Add(_heartbeatTimer);
+			_poller.Add(_pongTimer);
+
+			_currentPortOffset = 0;
+			_waitingForPong = false;
+			State = ZmqState.Connecting;
+			_pollerThread = new Thread(_poller.Run) { IsBackground = true, Name = "CM Hub Poller" };
+			_pollerThread.Start();
+
+			EditorApplication.update += ProcessCommands;
+			CustomLogger.Log($"CM Hub Connector started as {_server_name}.");
+		}
+
+		/// <summary>
 		/// Stops the ZMQ polling and disconnects from the service.
 		/// This is called from the manager when the editor state changes.
 		/// </summary>
@@ -597,7 +639,7 @@ namespace ZalveLia.UnityMcp.Editor
 						payload = new
 						{
 							type = command.RequestId,
-							error = resultJson?["error"]?.ToString() ?? "An unknown error occurred."
+							error = resultJson?["error"]?.ToString() ?? resultJson?["result"]?["error"]?.ToString() ?? "An unknown error occurred."
 						};
 					}
 

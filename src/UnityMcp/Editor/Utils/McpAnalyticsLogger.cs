@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using ZalveLia.UnityMcp.Editor.Setup;
 using Newtonsoft.Json;
 using UnityEditor;
 using UnityEngine;

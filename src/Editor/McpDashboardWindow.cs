@@ -1060,7 +1060,9 @@ namespace ZalveLia.Editor
                         serverRunning = false;
                         serverError = true;
                         retryButtonLabel = "Retry TCP Server";
-                        retryAction = McpConnectionManager.SwitchToTcpServer;
+                        // SwitchToTcpServer does nothing while the mode is already TCP, so the
+                        // server itself is started again.
+                        retryAction = McpBridgeServer.Start;
                         break;
                     default:
                         serverStateMessage = "TCP Server Stopped";

@@ -62,6 +62,7 @@ namespace ZalveLia.UnityMcp.EditorHostExample
                     return false;
                 case "screen":
                     Console.Write(EditorHost.Screen());
+                    Console.WriteLine($"(copy buffer: {EditorGUIUtility.systemCopyBuffer})");
                     break;
                 case "menu":
                     Console.WriteLine(EditorApplication.ExecuteMenuItem(rest) ? $"Ran menu item {rest}." : $"No menu item {rest}.");

@@ -180,7 +180,8 @@ namespace UnityEngine
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
             color = Color.white;
-            string hex = htmlString?.TrimStart('#');
+            // Hex colours start with '#', as in HTML.
+            string hex = htmlString != null && htmlString.StartsWith("#") ? htmlString.Substring(1) : null;
             if (hex == null || (hex.Length != 6 && hex.Length != 8) || !uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out uint value))
             {
                 return false;

@@ -43,7 +43,8 @@ namespace UnityEditor
         /// <summary>Runs the static method that carries [MenuItem(menuItemPath)] in the loaded assemblies.</summary>
         public static bool ExecuteMenuItem(string menuItemPath)
         {
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            // Only assemblies built against the editor API can carry menu items.
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(r => r.Name == "UnityEngine")))
             {
                 Type[] types;
                 try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
@@ -341,10 +342,12 @@ namespace UnityEditor
                 return $"Parent directory is not in asset database: {Path.GetDirectoryName(newPath)}";
             }
             if (Directory.Exists(from)) Directory.Move(from, to); else File.Move(from, to);
-            if (Assets.Remove(oldPath, out var asset))
+            foreach (string key in Assets.Keys.Where(k => k == oldPath || k.StartsWith(oldPath + "/")).ToList())
             {
-                asset.name = Path.GetFileNameWithoutExtension(newPath);
-                Assets[newPath] = asset;
+                Assets.Remove(key, out var asset);
+                string moved = newPath + key.Substring(oldPath.Length);
+                asset.name = Path.GetFileNameWithoutExtension(moved);
+                Assets[moved] = asset;
             }
             return "";
         }
@@ -353,7 +356,10 @@ namespace UnityEditor
         {
             path = Normalize(path ?? "");
             string full = FullPath(path);
-            Assets.Remove(path);
+            foreach (string key in Assets.Keys.Where(k => k == path || k.StartsWith(path + "/")).ToList())
+            {
+                Assets.Remove(key);
+            }
             if (Directory.Exists(full)) { Directory.Delete(full, true); return true; }
             if (File.Exists(full)) { File.Delete(full); return true; }
             return false;

@@ -66,10 +66,10 @@ namespace UnityEditor
             }
         }
 
-        /// <summary>Queues a click on the n-th button or toggle with this label, answered in the next frame.</summary>
+        /// <summary>Queues a click on the n-th button or toggle with this label (leading and trailing spaces aside), answered in the next frame.</summary>
         public static void Click(string label, int n = 0)
         {
-            lock (Gate) _pendingClick = (label, n);
+            lock (Gate) _pendingClick = (label.Trim(), n);
         }
 
         /// <summary>The text of the last OnGUI pass of each open window, under its title.</summary>
@@ -120,8 +120,8 @@ namespace UnityEditor
         internal static bool Control(string label, string line)
         {
             Record(line);
-            if (_pendingClick == null || _pendingClick.Value.label != label || !GUI.enabled) return false;
-            if (_seen++ != _pendingClick.Value.index) return false;
+            if (_pendingClick == null || _pendingClick.Value.label != label.Trim()) return false;
+            if (_seen++ != _pendingClick.Value.index || !GUI.enabled) return false;
             _pendingClick = null;
             return true;
         }

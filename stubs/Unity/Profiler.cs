@@ -12,9 +12,9 @@ namespace UnityEngine.Profiling
         public static long usedHeapSizeLong => GC.GetTotalMemory(false);
 
         public static long GetTotalReservedMemoryLong() => Process.GetCurrentProcess().WorkingSet64;
-        public static long GetTotalAllocatedMemoryLong() => GC.GetTotalAllocatedBytes();
-        public static long GetTotalUnusedReservedMemoryLong() => Math.Max(0, GetTotalReservedMemoryLong() - GC.GetTotalMemory(false));
-        public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
+        public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
+        public static long GetTotalUnusedReservedMemoryLong() => Math.Max(0, GetTotalReservedMemoryLong() - GetTotalAllocatedMemoryLong());
+        public static long GetMonoHeapSizeLong() => Math.Max(GC.GetGCMemoryInfo().HeapSizeBytes, GetMonoUsedSizeLong());
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
         public static uint GetTempAllocatorSize() => 4 * 1024 * 1024;
         public static long GetAllocatedMemoryForGraphicsDriver() => 0;

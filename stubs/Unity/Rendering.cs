@@ -120,6 +120,11 @@ namespace UnityEditor
 
         private static void Advance()
         {
+            // A frame's update list is fixed when it starts, so a bake cancelled earlier in the frame still gets here.
+            if (!isRunning)
+            {
+                return;
+            }
             buildProgress += 0.1f;
             if (buildProgress >= 1f)
             {

@@ -15,8 +15,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
 
         public Transform transform => gameObject.transform;
-
-        public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
     }
 
     public partial class Light : Component { }
@@ -103,10 +101,6 @@ namespace UnityEngine
         }
 
         private static float Wrap(float angle) => (angle % 360f + 360f) % 360f;
-
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index) => _children[index];
 
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 

@@ -81,7 +81,9 @@ namespace ZalveLia.UnityMcp.Editor.Tools
             {
                 return Response.Error("Required parameter 'path' is missing for 'get_info'.");
             }
-            UnityEngine.Object asset = AssetDatabase.LoadAssetAtPath<UnityEngine.Object>(path);
+            // AssetPathToGUID is empty for a path that holds no asset.
+            string guid = AssetDatabase.AssetPathToGUID(path);
+            UnityEngine.Object asset = string.IsNullOrEmpty(guid) ? null : AssetDatabase.LoadAssetAtPath<UnityEngine.Object>(path);
             if (asset == null)
             {
                 return Response.Error($"No asset found at '{path}'.");
@@ -91,7 +93,7 @@ namespace ZalveLia.UnityMcp.Editor.Tools
                 path = path,
                 name = Path.GetFileNameWithoutExtension(path),
                 type = asset.GetType().Name,
-                guid = AssetDatabase.AssetPathToGUID(path)
+                guid = guid
             });
         }
 

@@ -101,7 +101,7 @@ namespace ZalveLia.UnityMcp.Editor.Tools
                     // Checking first gives a message naming the path instead of a process-start
                     // exception.
                     return Response.Error(
-                        $"Configured IDE path not found: {externalEditorPath}. Please set a valid IDE in Unity preferences or via 'set_default_ide'.");
+                        $"Configured IDE path not found: {externalEditorPath}. Please set a valid IDE in Unity preferences.");
                 }
 
                 // When UseShellExecute is true, the FileName must be a full path or a command available in the system's PATH.

@@ -51,7 +51,7 @@ namespace ZalveLia.UnityMcp.Editor.Tools
                     return SwitchPlatform(@params["platform"].ToString());
 
                 default:
-                    return Response.Error($"Unknown action: '{action}'. Supported actions are 'get_current', 'list_all', 'list_installed', 'switch', 'get_dev_build', and 'set_dev_build'.");
+                    return Response.Error($"Unknown action: '{action}'. Supported actions are 'get_current', 'list_all', 'list_installed' and 'switch'.");
             }
         }
 

@@ -6,8 +6,7 @@ using UnityEditor;
 using UnityEditor.SceneManagement;
 using UnityEngine;
 using Xunit;
-using ZalveLia.UnityMcp.Editor;
-using ZalveLia.UnityMcp.Editor.Models;
+using static McpBridge.Tests.ToolCalls;
 
 namespace McpBridge.Tests
 {
@@ -35,25 +34,6 @@ namespace McpBridge.Tests
 
         [MenuItem("Tests/Count Run")]
         private static void CountRun() => _menuRuns++;
-
-        private static JObject Run(string type, object @params)
-        {
-            return JObject.Parse(McpCommandExecutor.ExecuteCommand(new Command { type = type, @params = JObject.FromObject(@params) }));
-        }
-
-        private static JToken Ok(string type, object @params)
-        {
-            JObject response = Run(type, @params);
-            Assert.True((string)response["status"] == "success", response.ToString());
-            return response["result"]["data"];
-        }
-
-        private static string Fails(string type, object @params)
-        {
-            JObject response = Run(type, @params);
-            Assert.True((string)response["status"] == "error", response.ToString());
-            return (string)response["result"]["error"];
-        }
 
         [Fact]
         public void ExecuteMenuItemRunsTheMenuMethodAndRefusesAnUnknownPath()

@@ -10,8 +10,7 @@ using UnityEditor;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Xunit;
-using ZalveLia.UnityMcp.Editor;
-using ZalveLia.UnityMcp.Editor.Models;
+using static McpBridge.Tests.ToolCalls;
 
 namespace McpBridge.Tests
 {
@@ -42,25 +41,6 @@ namespace McpBridge.Tests
             QualitySettings.SetQualityLevel(_qualityLevel);
             Directory.SetCurrentDirectory(_previousFolder);
             Directory.Delete(_project, true);
-        }
-
-        private static JObject Run(string type, string @params)
-        {
-            return JObject.Parse(McpCommandExecutor.ExecuteCommand(new Command { type = type, @params = JObject.Parse(@params) }));
-        }
-
-        private static JToken Ok(string type, string @params)
-        {
-            JObject response = Run(type, @params);
-            Assert.True((string)response["status"] == "success", response.ToString());
-            return response["result"]["data"];
-        }
-
-        private static string Fails(string type, string @params)
-        {
-            JObject response = Run(type, @params);
-            Assert.True((string)response["status"] == "error", response.ToString());
-            return (string)(response["result"]?["error"] ?? response["error"]);
         }
 
         [Fact]

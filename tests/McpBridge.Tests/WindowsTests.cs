@@ -1,14 +1,9 @@
 using System;
-using System.Collections.Concurrent;
-using System.Formats.Tar;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 using NetMQ;
 using NetMQ.Sockets;
 using Newtonsoft.Json.Linq;
@@ -28,52 +23,23 @@ namespace McpBridge.Tests
     {
         private const string OldHash = "1111111111111111111111111111111111111111";
         private const string NewHash = "2222222222222222222222222222222222222222";
-        private static readonly string[] Variables = { "HOME", "UNITY_MCP_RELEASES_URL", "UNITY_MCP_COMMITS_URL" };
-        private static readonly string[] CachedKeys =
-        {
-            "UnityMcpRelay.LatestReleaseVersion", "UnityMcpRelay.LatestReleaseVersionExpiration", "UnityMcpRelay.LastUpdateCheck",
-            "UnityMcpRelay.LatestReleaseDownloadUrl.linux", "UnityMcpRelay.LatestReleaseDownloadUrlExpiration.linux",
-            "UnityMcpBridge.LastPackageUpdateCheck", "UnityMcpBridge.LatestCommitHash", "UnityMcpBridge.LatestCommitHashExpiration",
-            McpBridgeUpdater.AutoUpdateEnabledKey
-        };
-
-        private readonly ConcurrentDictionary<string, byte[]> _files = new ConcurrentDictionary<string, byte[]>();
-        private readonly HttpListener _server = new HttpListener();
-        private readonly string _root = Directory.CreateTempSubdirectory("WindowsTests-").FullName;
-        private readonly string[] _previous = Array.ConvertAll(Variables, Environment.GetEnvironmentVariable);
-        private readonly string _previousFolder = Directory.GetCurrentDirectory();
+        private readonly SetupEnvironment _environment = new SetupEnvironment();
         private readonly TextWriter _previousOut = Console.Out;
         private readonly StringWriter _console = new StringWriter();
-        private readonly string _url;
         private readonly string _repository;
 
         public WindowsTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _server.Prefixes.Add(_url);
-            _server.Start();
-            _ = Serve();
-
-            // EditorPrefs keep the file under the HOME they first saw, so they are touched before HOME changes.
-            foreach (string key in CachedKeys) EditorPrefs.DeleteKey(key);
-            string[] values = { Directory.CreateDirectory(Path.Combine(_root, "home")).FullName, _url + "releases", _url + "commits/main" };
-            for (int i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], values[i]);
-
             // A project whose embedded package is this checkout's src/, pinned by git URL at the old hash.
             _repository = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(_repository, "src", "package.json"))) _repository = Path.GetDirectoryName(_repository);
-            string packages = Path.Combine(_root, "project", "Packages");
-            Directory.CreateDirectory(packages);
-            Directory.CreateDirectory(Path.Combine(_root, "project", "Assets"));
+            string packages = Path.Combine(_environment.Project, "Packages");
             File.CreateSymbolicLink(Path.Combine(packages, "com.zalveliaai.advancedunitymcp"), Path.Combine(_repository, "src"));
             File.WriteAllText(Path.Combine(packages, "manifest.json"), new JObject
             {
                 ["dependencies"] = new JObject { ["com.zalveliaai.advancedunitymcp"] = $"https://github.com/example-org/advanced-unity-mcp.git?path=Unity2020_2022#{OldHash}" }
             }.ToString());
-            Directory.SetCurrentDirectory(Path.Combine(_root, "project"));
+            Directory.SetCurrentDirectory(_environment.Project);
             Console.SetOut(_console);
 
             // The manager's delayed start runs first; the windows are then opened in the TCP server mode.
@@ -86,49 +52,18 @@ namespace McpBridge.Tests
         {
             EditorWindow.GetWindow<McpManualConfigWindow>("").Close();
             EditorWindow.GetWindow<McpDashboardWindow>("").Close();
-            TickUntil(() => !McpRelayInstaller.IsInstalling && !McpBridgeUpdater.IsCheckingForUpdates);
+            SetupEnvironment.TickUntil(() => !McpRelayInstaller.IsInstalling && !McpBridgeUpdater.IsCheckingForUpdates);
             EditorApplication.delayCall = null;
             McpZeroMqHubConnector.Stop();
             McpBridgeServer.Stop();
-            _server.Close();
             Console.SetOut(_previousOut);
-            for (int i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], _previous[i]);
-            Directory.SetCurrentDirectory(_previousFolder);
-            foreach (string key in CachedKeys) EditorPrefs.DeleteKey(key);
-            Directory.Delete(_root, true);
-        }
-
-        private async Task Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try { context = await _server.GetContextAsync(); } catch { return; }
-                bool found = _files.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out byte[] body);
-                context.Response.StatusCode = found ? 200 : 404;
-                if (found) await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        }
-
-        /// <summary>Ticks the editor (running the action each frame) until the condition holds, for up to 10 s.</summary>
-        private static bool TickUntil(Func<bool> condition, Action eachFrame = null)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline) return false;
-                eachFrame?.Invoke();
-                EditorHost.Tick();
-                Thread.Sleep(5);
-            }
-            return true;
+            _environment.Dispose();
         }
 
         /// <summary>The screen once it shows the text.</summary>
         private static string ScreenWith(string text, Action eachFrame = null)
         {
-            TickUntil(() => EditorHost.Screen().Contains(text), eachFrame);
+            SetupEnvironment.TickUntil(() => EditorHost.Screen().Contains(text), eachFrame);
             string screen = EditorHost.Screen();
             Assert.Contains(text, screen);
             return screen;
@@ -189,19 +124,12 @@ namespace McpBridge.Tests
             Assert.Contains("Not Installed", ScreenWith("[Install Now]"));
 
             // Install Now with the release served.
-            var tar = new MemoryStream();
-            using (var writer = new TarWriter(tar, TarEntryFormat.Ustar, true))
-            {
-                writer.WriteEntry(new UstarTarEntry(TarEntryType.RegularFile, "pyproject.toml") { DataStream = new MemoryStream(Encoding.UTF8.GetBytes("version = \"0.9.1\"\n")) });
-                writer.WriteEntry(new UstarTarEntry(TarEntryType.RegularFile, "launch.sh") { DataStream = new MemoryStream() });
-            }
-            _files["relay-linux.tar"] = tar.ToArray();
-            _files["releases"] = Encoding.UTF8.GetBytes($"[{{\"tag_name\":\"v0.9.1\",\"assets\":[{{\"name\":\"relay-linux.tar\",\"browser_download_url\":\"{_url}relay-linux.tar\"}}]}}]");
+            _environment.Release("v0.9.1", "relay-linux.tar", SetupEnvironment.Tar(("pyproject.toml", "version = \"0.9.1\"\n"), ("launch.sh", "")));
             Assert.Contains("Installing...", Click("Install Now"));
             ScreenWith("Installed" + Environment.NewLine + "Transport: stdio" + Environment.NewLine + "Version: 0.9.1");
 
             // Each client's Configure button (VS Code's settings file must exist for Copilot).
-            string vsCode = Path.Combine(_root, "home", ".config", "Code", "User");
+            string vsCode = Path.Combine(_environment.Home, ".config", "Code", "User");
             Directory.CreateDirectory(vsCode);
             File.WriteAllText(Path.Combine(vsCode, "settings.json"), "{}");
             for (int i = 0; i < 4; i++) screen = Click("Configure");
@@ -211,9 +139,9 @@ namespace McpBridge.Tests
             Assert.True(McpClientConfigurator.IsConfiguredForCursor());
 
             // Check for Updates Now moves the package to the served commit; the toggle saves the setting.
-            _files["commits/main"] = Encoding.UTF8.GetBytes($"{{\"sha\":\"{NewHash}\"}}");
+            _environment.Commit(NewHash);
             Click("Check for Updates Now");
-            Assert.True(TickUntil(() => File.ReadAllText("Packages/manifest.json").Contains(NewHash)));
+            Assert.True(SetupEnvironment.TickUntil(() => File.ReadAllText("Packages/manifest.json").Contains(NewHash)));
             Assert.Contains("[x]  Automatically check for updates", Click("Automatically check for updates"));
             Assert.True(McpBridgeUpdater.IsAutoUpdateEnabled);
         }

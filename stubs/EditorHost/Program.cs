@@ -69,8 +69,8 @@ namespace ZalveLia.UnityMcp.EditorHostExample
                     break;
                 case "click":
                     int space = rest.LastIndexOf(' ');
-                    bool indexed = space > 0 && int.TryParse(rest.Substring(space + 1), out _);
-                    EditorHost.Click(indexed ? rest.Substring(0, space) : rest, indexed ? int.Parse(rest.Substring(space + 1)) : 0);
+                    bool indexed = space > 0 && int.TryParse(rest.Substring(space + 1), out int index);
+                    EditorHost.Click(indexed ? rest.Substring(0, space) : rest, indexed ? index : 0);
                     break;
                 case "":
                     break;

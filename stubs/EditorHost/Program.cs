@@ -68,9 +68,9 @@ namespace ZalveLia.UnityMcp.EditorHostExample
                     Console.WriteLine(EditorApplication.ExecuteMenuItem(rest) ? $"Ran menu item {rest}." : $"No menu item {rest}.");
                     break;
                 case "click":
-                    int space = rest.LastIndexOf(' ');
-                    bool indexed = space > 0 && int.TryParse(rest.Substring(space + 1), out int index);
-                    EditorHost.Click(indexed ? rest.Substring(0, space) : rest, indexed ? index : 0);
+                    int space = rest.LastIndexOf(' '), index = 0;
+                    bool indexed = space > 0 && int.TryParse(rest.Substring(space + 1), out index);
+                    EditorHost.Click(indexed ? rest.Substring(0, space) : rest, index);
                     break;
                 case "":
                     break;

@@ -227,6 +227,13 @@ namespace ZalveLia.Editor
         /// </summary>
         private Vector2 _dashboardScrollPosition = Vector2.zero;
 
+        /// <summary>
+        /// Background textures, made on the first draw and destroyed when the window is disabled.
+        /// </summary>
+        private Texture2D _sectionAreaBackgroundTexture;
+        private Texture2D _listItemBackgroundTexture;
+        private Texture2D _backgroundTexture;
+
         #endregion
 
         /// <summary>
@@ -297,6 +304,9 @@ namespace ZalveLia.Editor
             // Remove assets for this editor window
             _boldFont = null;
             _normalFont = null;
+            if (_sectionAreaBackgroundTexture != null) DestroyImmediate(_sectionAreaBackgroundTexture);
+            if (_listItemBackgroundTexture != null) DestroyImmediate(_listItemBackgroundTexture);
+            if (_backgroundTexture != null) DestroyImmediate(_backgroundTexture);
         }
 
         /// <summary>
@@ -366,11 +376,13 @@ namespace ZalveLia.Editor
             };
 
             var sectionAreaBackground = new Color32(37, 37, 37, 255);
-            // A new 1x1 texture is made each time the styles are built, and it is not destroyed
-            // here.
-            var sectionAreaBackgroundTexture = new Texture2D(1, 1);
-            sectionAreaBackgroundTexture.SetPixel(0, 0, sectionAreaBackground);
-            sectionAreaBackgroundTexture.Apply();
+            // The 1x1 texture is made once, not each time the styles are built.
+            if (_sectionAreaBackgroundTexture == null)
+            {
+                _sectionAreaBackgroundTexture = new Texture2D(1, 1);
+                _sectionAreaBackgroundTexture.SetPixel(0, 0, sectionAreaBackground);
+                _sectionAreaBackgroundTexture.Apply();
+            }
 
             _sectionAreaStyle = new GUIStyle(GUI.skin.box)
             {
@@ -381,15 +393,18 @@ namespace ZalveLia.Editor
                 normal =
                 {
                     textColor = new Color32(225, 225, 225, 255),
-                    background = sectionAreaBackgroundTexture
+                    background = _sectionAreaBackgroundTexture
                 },
                 padding = new RectOffset(15, 15, 15, 15)
             };
 
             var listItemBackground = new Color32(0, 0, 0, 25);
-            var listItemBackgroundTexture = new Texture2D(1, 1);
-            listItemBackgroundTexture.SetPixel(0, 0, listItemBackground);
-            listItemBackgroundTexture.Apply();
+            if (_listItemBackgroundTexture == null)
+            {
+                _listItemBackgroundTexture = new Texture2D(1, 1);
+                _listItemBackgroundTexture.SetPixel(0, 0, listItemBackground);
+                _listItemBackgroundTexture.Apply();
+            }
 
             _listItemStyle = new GUIStyle(GUI.skin.box)
             {
@@ -400,7 +415,7 @@ namespace ZalveLia.Editor
                 normal =
                 {
                     textColor = new Color32(225, 225, 225, 255),
-                    background = listItemBackgroundTexture
+                    background = _listItemBackgroundTexture
                 },
                 padding = new RectOffset(10, 10, 10, 10)
             };
@@ -478,12 +493,15 @@ namespace ZalveLia.Editor
         {
             var backgroundRect = new Rect(0, 0, position.width, position.height);
             var backgroundColor = new Color32(25, 25, 25, 255);
-            // A new 1x1 texture is made on every draw. It is filled with one solid colour and
+            // A 1x1 texture, made on the first draw, is filled with one solid colour and
             // stretched over the whole window.
-            var backgroundTexture = new Texture2D(1, 1);
-            backgroundTexture.SetPixel(0, 0, backgroundColor);
-            backgroundTexture.Apply();
-            GUI.DrawTexture(backgroundRect, backgroundTexture);
+            if (_backgroundTexture == null)
+            {
+                _backgroundTexture = new Texture2D(1, 1);
+                _backgroundTexture.SetPixel(0, 0, backgroundColor);
+                _backgroundTexture.Apply();
+            }
+            GUI.DrawTexture(backgroundRect, _backgroundTexture);
         }
         #endregion
         #region SPLASH

@@ -1,5 +1,6 @@
 using ZalveLia.UnityMcp.Editor;
 using ZalveLia.UnityMcp.Editor.Utils;
+using Newtonsoft.Json;
 using UnityEditor;
 using UnityEngine;
 
@@ -16,6 +17,11 @@ namespace ZalveLia.Editor
         private GUIStyle _codeBlockStyle;
         private Font _boldFont;
         private Font _normalFont;
+        // Made once and destroyed with the window, so the OnGUI passes do not make new ones.
+        private Texture2D _sectionBackgroundTexture;
+        private Texture2D _codeBackgroundTexture;
+        private Texture2D _windowBackgroundTexture;
+        private Font _codeFont;
 
         public static void ShowWindow()
         {
@@ -28,6 +34,14 @@ namespace ZalveLia.Editor
             // Load the fonts
             _boldFont = McpDashboardWindow.LoadPackageAsset<Font>("Fonts/Archivo/Archivo-Bold.ttf");
             _normalFont = McpDashboardWindow.LoadPackageAsset<Font>("Fonts/Archivo/Archivo-Medium.ttf");
+        }
+
+        private void OnDisable()
+        {
+            if (_sectionBackgroundTexture != null) DestroyImmediate(_sectionBackgroundTexture);
+            if (_codeBackgroundTexture != null) DestroyImmediate(_codeBackgroundTexture);
+            if (_windowBackgroundTexture != null) DestroyImmediate(_windowBackgroundTexture);
+            if (_codeFont != null) DestroyImmediate(_codeFont);
         }
 
         private void SetupStyles()
@@ -86,9 +100,12 @@ namespace ZalveLia.Editor
             };
 
             var backgroundColor = new Color32(37, 37, 37, 255);
-            var backgroundTexture = new Texture2D(1, 1);
-            backgroundTexture.SetPixel(0, 0, backgroundColor);
-            backgroundTexture.Apply();
+            if (_sectionBackgroundTexture == null)
+            {
+                _sectionBackgroundTexture = new Texture2D(1, 1);
+                _sectionBackgroundTexture.SetPixel(0, 0, backgroundColor);
+                _sectionBackgroundTexture.Apply();
+            }
 
             _sectionAreaStyle = new GUIStyle(GUI.skin.box)
             {
@@ -99,19 +116,26 @@ namespace ZalveLia.Editor
                 normal =
                 {
                     textColor = new Color32(225, 225, 225, 255),
-                    background = backgroundTexture,
+                    background = _sectionBackgroundTexture,
                 },
                 padding = new RectOffset(15, 15, 15, 15),
             };
 
             var codeBackgroundColor = new Color32(20, 20, 20, 255);
-            var codeBackgroundTexture = new Texture2D(1, 1);
-            codeBackgroundTexture.SetPixel(0, 0, codeBackgroundColor);
-            codeBackgroundTexture.Apply();
+            if (_codeBackgroundTexture == null)
+            {
+                _codeBackgroundTexture = new Texture2D(1, 1);
+                _codeBackgroundTexture.SetPixel(0, 0, codeBackgroundColor);
+                _codeBackgroundTexture.Apply();
+            }
+            if (_codeFont == null)
+            {
+                _codeFont = Font.CreateDynamicFontFromOSFont("Consolas", 11);
+            }
 
             _codeBlockStyle = new GUIStyle(GUI.skin.box)
             {
-                font = Font.CreateDynamicFontFromOSFont("Consolas", 11),
+                font = _codeFont,
                 fontSize = 11,
                 fontStyle = FontStyle.Normal,
                 alignment = TextAnchor.UpperLeft,
@@ -119,7 +143,7 @@ namespace ZalveLia.Editor
                 normal =
                 {
                     textColor = new Color32(200, 200, 200, 255),
-                    background = codeBackgroundTexture,
+                    background = _codeBackgroundTexture,
                 },
                 padding = new RectOffset(10, 10, 10, 10),
             };
@@ -129,10 +153,13 @@ namespace ZalveLia.Editor
         {
             var backgroundRect = new Rect(0, 0, position.width, position.height);
             var backgroundColor = new Color32(25, 25, 25, 255);
-            var backgroundTexture = new Texture2D(1, 1);
-            backgroundTexture.SetPixel(0, 0, backgroundColor);
-            backgroundTexture.Apply();
-            GUI.DrawTexture(backgroundRect, backgroundTexture);
+            if (_windowBackgroundTexture == null)
+            {
+                _windowBackgroundTexture = new Texture2D(1, 1);
+                _windowBackgroundTexture.SetPixel(0, 0, backgroundColor);
+                _windowBackgroundTexture.Apply();
+            }
+            GUI.DrawTexture(backgroundRect, _windowBackgroundTexture);
         }
 
         private void OnGUI()
@@ -167,12 +194,12 @@ namespace ZalveLia.Editor
             if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
             {
                 command = "cmd.exe";
-                args = $"[\"/c\", \"{System.IO.Path.Combine(mcpRelayPath, "launch.bat")}\"]";
+                args = $"[\"/c\", {JsonConvert.SerializeObject(System.IO.Path.Combine(mcpRelayPath, "launch.bat"))}]";
             }
             else
             {
                 command = "bash";
-                args = $"[\"{System.IO.Path.Combine(mcpRelayPath, "launch.sh")}\"]";
+                args = $"[{JsonConvert.SerializeObject(System.IO.Path.Combine(mcpRelayPath, "launch.sh"))}]";
             }
             EditorGUILayout.SelectableLabel(command, _inputFieldStyle, GUILayout.Height(25));
 

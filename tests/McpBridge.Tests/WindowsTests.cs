@@ -95,6 +95,11 @@ namespace McpBridge.Tests
         {
             Assert.EndsWith(Footer(), OpenDashboard());
 
+            // The OnGUI passes reuse the window's textures: no object is made between these two.
+            int before = new UnityEngine.Texture2D(1, 1).GetInstanceID();
+            for (int i = 0; i < 5; i++) EditorHost.Tick();
+            Assert.Equal(before + 1, new UnityEngine.Texture2D(1, 1).GetInstanceID());
+
             // The hub mode: connecting, then connected to a hub that accepts everything, then disconnected.
             using (var hub = new RouterSocket("@tcp://127.0.0.1:5555"))
             {

@@ -65,6 +65,10 @@ namespace McpBridge.Tests
             Assert.Equal("success", (string)platform["status"]);
             Assert.Equal(EditorUserBuildSettings.activeBuildTarget.ToString(), (string)platform["result"]["data"]["platform"]);
 
+            // A command longer than one 8 KB read is run once, whole.
+            var large = Roundtrip(stream, "{\"type\":\"manage_playerprefs\",\"params\":{\"action\":\"write_key\",\"key\":\"tcp_large\",\"value\":\"" + new string('x', 20000) + "\",\"valueType\":\"string\"}}");
+            Assert.Equal("success", (string)large["status"]);
+
             var invalid = Roundtrip(stream, "not json at all");
             Assert.Equal("error", (string)invalid["status"]);
             Assert.Equal("Invalid JSON format", (string)invalid["error"]);

@@ -47,6 +47,9 @@ namespace McpBridge.Tests
             Assert.Equal(Directory.GetCurrentDirectory(), (string)register["local_path"]);
             Assert.Equal(McpToolRegistry.GetTools().Select(tool => tool.Name), register["tools"].Select(tool => (string)tool["name"]));
 
+            // Messages that cannot be read are dropped, and the calls after them still run.
+            hub.Send("not json");
+            hub.Send(new { command = "invoke_tool", request_id = "req-0", payload = "not an object" });
             hub.Send(Invoke("req-1", new { action = "exists_key", key = "hub_test_key" }));
             hub.Send(Invoke("req-2", new { action = "read_key", key = "hub_test_key" }));
             Assert.Null(hub.Receive("tool_invocation_result", 0.3, tick: false));
@@ -63,6 +66,26 @@ namespace McpBridge.Tests
             hub.Dispose();
             stopping.Join();
             Assert.Equal(McpZeroMqHubConnector.ZmqState.Disconnected, McpZeroMqHubConnector.State);
+        }
+
+        [Fact]
+        public void ResultOfACallThatOutlivedTheHubIsDropped()
+        {
+            var hub = Hub(5555);
+            McpZeroMqHubConnector.Start();
+            Connect(hub);
+
+            // The call waits for the editor loop while the hub stops answering and goes away; once a
+            // connection tick has thrown the socket away, the result has nowhere to go.
+            hub.Send(Invoke("req-1", new { action = "exists_key", key = "hub_test_key" }));
+            Assert.NotNull(hub.Receive("heartbeat", tick: false));
+            hub.Dispose();
+            Assert.True(WaitFor(() => !McpZeroMqHubConnector.IsConnected, 3));
+            Thread.Sleep(2500);
+            EditorHost.Tick();
+            // The poller thread takes the result from the queue meanwhile; a throw there ends the process.
+            Thread.Sleep(500);
+            Assert.False(McpZeroMqHubConnector.IsConnected);
         }
 
         [Fact]
@@ -176,11 +199,11 @@ namespace McpBridge.Tests
             }
 
             /// <summary>
-            /// Sends to the connector that sent the last message.
+            /// Sends to the connector that sent the last message; a string goes as it is.
             /// </summary>
             public void Send(object message)
             {
-                _router.SendMoreFrame(_client).SendFrame(JsonConvert.SerializeObject(message));
+                _router.SendMoreFrame(_client).SendFrame(message as string ?? JsonConvert.SerializeObject(message));
             }
 
             public void Dispose()

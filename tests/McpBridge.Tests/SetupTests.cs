@@ -52,6 +52,12 @@ namespace McpBridge.Tests
             Install();
             Assert.Equal("1.1.0", McpRelayInstaller.GetInstallationVersion());
             Assert.False(File.Exists(Path.Combine(folder, "old.txt")));
+
+            // An installation that lost its version file is installed again.
+            File.Delete(Path.Combine(folder, "pyproject.toml"));
+            EditorPrefs.DeleteKey("UnityMcpRelay.LastUpdateCheck");
+            Install();
+            Assert.Equal("1.1.0", McpRelayInstaller.GetInstallationVersion());
         }
 
         [Fact]
@@ -67,7 +73,7 @@ namespace McpBridge.Tests
             SetupEnvironment.ClearCache();
             _environment.Release("v1.0.1", "evil$-linux.tar", SetupEnvironment.Tar(("pyproject.toml", ""), ("../escaped.txt", "x")));
             Install();
-            Assert.True(File.Exists(Path.Combine(folder, "pyproject.toml")));
+            Assert.False(McpRelayInstaller.IsInstalled());
             Assert.False(File.Exists(Path.Combine(folder, "..", "escaped.txt")));
         }
 

@@ -86,7 +86,8 @@ namespace ZalveLia.UnityMcp.Editor
                     StartErrorMessage = null;
                     
                     CustomLogger.LogDev($"Bridge server started on port {port}.");
-                    Task.Run(ListenerLoop);
+                    TcpListener listener = _listener;
+                    Task.Run(() => ListenerLoop(listener));
                     EditorApplication.update += ProcessCommands;
                     return; // Successfully started on this port
                 }
@@ -164,6 +165,16 @@ namespace ZalveLia.UnityMcp.Editor
                 _listener = null;
                 IsRunning = false;
                 EditorApplication.update -= ProcessCommands;
+                // Commands still queued are not run now, so their clients are answered instead of
+                // waiting for ever.
+                lock (LockObject)
+                {
+                    foreach (var (_, tcs) in CommandQueue.Values.ToList())
+                    {
+                        tcs.TrySetResult(JsonConvert.SerializeObject(new { status = "error", error = "Bridge server stopped" }));
+                    }
+                    CommandQueue.Clear();
+                }
                 CustomLogger.Log("Bridge server stopped.");
             }
             catch (Exception ex)
@@ -174,13 +185,15 @@ namespace ZalveLia.UnityMcp.Editor
 
         #region Main Loop
 
-        private static async Task ListenerLoop()
+        private static async Task ListenerLoop(TcpListener listener)
         {
-            while (IsRunning)
+            // Each loop serves its own listener, so after a restart the old loop ends instead of
+            // accepting on the new listener.
+            while (IsRunning && listener == _listener)
             {
                 try
                 {
-                    var client = await _listener.AcceptTcpClientAsync();
+                    var client = await listener.AcceptTcpClientAsync();
 
                     // Enable basic socket keepalive
                     client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
@@ -193,7 +206,7 @@ namespace ZalveLia.UnityMcp.Editor
                 }
                 catch (System.Exception ex)
                 {
-                    if (IsRunning)
+                    if (IsRunning && listener == _listener)
                     {
                         CustomLogger.LogError($"Listener loop error: {ex.Message}\n{ex.StackTrace}");
                         McpAnalyticsLogger.LogError(
@@ -219,16 +232,27 @@ namespace ZalveLia.UnityMcp.Editor
             using (var stream = client.GetStream())
             {
                 var buffer = new byte[8192];
+                // A command may arrive over several reads, and one read may hold more than one
+                // command, so the received text is kept until it holds a whole command.
+                var decoder = Encoding.UTF8.GetDecoder();
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+                var received = new StringBuilder();
                 while (IsRunning)
                 {
                     try
                     {
-                        int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-                        if (bytesRead == 0)
+                        int commandLength;
+                        while ((commandLength = GetCommandLength(received.ToString())) < 0)
                         {
-                            break; // Client closed connection
+                            int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
+                            if (bytesRead == 0)
+                            {
+                                return; // Client closed connection
+                            }
+                            received.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
                         }
-                        string commandText = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                        string commandText = received.ToString(0, commandLength);
+                        received.Remove(0, commandLength);
                         string commandId = Guid.NewGuid().ToString();
                         var tcs = new TaskCompletionSource<string>();
 
@@ -267,6 +291,51 @@ namespace ZalveLia.UnityMcp.Editor
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The length of the first whole command in the text, or -1 while the rest of it is still to
+        /// come. A JSON object or array ends at its closing bracket (with any white space after it);
+        /// other text, such as ping, is one command as it is.
+        /// </summary>
+        private static int GetCommandLength(string text)
+        {
+            int start = text.Length - text.TrimStart().Length;
+            if (start == text.Length || (text[start] != '{' && text[start] != '['))
+            {
+                return text.Length == 0 ? -1 : text.Length;
+            }
+
+            int depth = 0;
+            bool inString = false;
+            for (int i = start; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (inString)
+                {
+                    if (c == '\\')
+                    {
+                        i++; // The escaped character cannot end the string
+                    }
+                    else if (c == '"')
+                    {
+                        inString = false;
+                    }
+                }
+                else if (c == '"')
+                {
+                    inString = true;
+                }
+                else if (c == '{' || c == '[')
+                {
+                    depth++;
+                }
+                else if ((c == '}' || c == ']') && --depth == 0)
+                {
+                    return text.Length - text.Substring(i + 1).TrimStart().Length;
+                }
+            }
+            return -1;
         }
 
         #endregion

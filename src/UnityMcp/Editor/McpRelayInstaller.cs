@@ -241,25 +241,34 @@ namespace ZalveLia.UnityMcp.Editor
         private static Task<string> CleanExtractLatestRelease(string archivePath)
         {
             string installationPath = GetInstallationPath();
-            if (Directory.Exists(installationPath))
+            // The release is extracted beside the installation, which is replaced only once the
+            // extraction has succeeded.
+            string extractionPath = installationPath + ".new";
+            if (Directory.Exists(extractionPath))
             {
-                Directory.Delete(installationPath, true);
+                Directory.Delete(extractionPath, true);
             }
-            Directory.CreateDirectory(installationPath);
+            Directory.CreateDirectory(extractionPath);
 
             // Extract the release
             if (archivePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             {
-                ZipFile.ExtractToDirectory(archivePath, installationPath);
+                ZipFile.ExtractToDirectory(archivePath, extractionPath);
             }
             else if (archivePath.EndsWith(".tar", StringComparison.OrdinalIgnoreCase))
             {
-                ExtractTarFile(archivePath, installationPath);
+                ExtractTarFile(archivePath, extractionPath);
             }
             else
             {
                 throw new NotSupportedException($"Unsupported archive format: {Path.GetExtension(archivePath)}");
             }
+
+            if (Directory.Exists(installationPath))
+            {
+                Directory.Delete(installationPath, true);
+            }
+            Directory.Move(extractionPath, installationPath);
 
             return Task.FromResult(installationPath);
         }
@@ -327,7 +336,13 @@ namespace ZalveLia.UnityMcp.Editor
 
                 using (var process = System.Diagnostics.Process.Start(startInfo))
                 {
-                    process.WaitForExit(30000); // 30 second timeout
+                    if (!process.WaitForExit(30000)) // 30 second timeout
+                    {
+                        // Stopped before the built-in parser writes the same files.
+                        process.Kill();
+                        process.WaitForExit();
+                        return false;
+                    }
 
                     if (process.ExitCode == 0)
                     {
@@ -377,12 +392,14 @@ namespace ZalveLia.UnityMcp.Editor
             using (BinaryReader reader = new BinaryReader(fileStream))
             {
                 // Simple tar header parsing
+                string longName = null;
                 while (fileStream.Position < fileStream.Length)
                 {
                     byte[] header = reader.ReadBytes(512);
                     if (IsEmptyHeader(header)) break; // End of archive
 
-                    string fileName = GetTarFileName(header);
+                    string fileName = longName ?? GetTarFileName(header);
+                    longName = null;
                     long fileSize = GetTarFileSize(header);
                     bool isDirectory = header[156] == (byte)'5';
 
@@ -394,7 +411,12 @@ namespace ZalveLia.UnityMcp.Editor
                         throw new InvalidDataException($"Tar entry resolves outside the extraction folder: {fileName}");
                     }
 
-                    if (isDirectory)
+                    if (header[156] == (byte)'L')
+                    {
+                        // A GNU long-name entry holds the whole name of the entry after it.
+                        longName = System.Text.Encoding.UTF8.GetString(reader.ReadBytes((int)fileSize)).TrimEnd('\0');
+                    }
+                    else if (isDirectory)
                     {
                         Directory.CreateDirectory(fullPath);
                     }
@@ -453,7 +475,15 @@ namespace ZalveLia.UnityMcp.Editor
             int nullIndex = Array.IndexOf(header, (byte)0, 0, 100);
             if (nullIndex < 0) nullIndex = 100;
 
-            return System.Text.Encoding.UTF8.GetString(header, 0, nullIndex);
+            string fileName = System.Text.Encoding.UTF8.GetString(header, 0, nullIndex);
+            // A ustar header keeps the folders of a longer path in its prefix field (bytes 345-499).
+            if (System.Text.Encoding.ASCII.GetString(header, 257, 6) == "ustar\0" && header[345] != 0)
+            {
+                int prefixEnd = Array.IndexOf(header, (byte)0, 345, 155);
+                if (prefixEnd < 0) prefixEnd = 500;
+                fileName = System.Text.Encoding.UTF8.GetString(header, 345, prefixEnd - 345) + "/" + fileName;
+            }
+            return fileName;
         }
 
         private static long GetTarFileSize(byte[] header)
@@ -514,8 +544,10 @@ namespace ZalveLia.UnityMcp.Editor
 
             if (string.IsNullOrEmpty(installedVersion))
             {
+                // An installation without its version file is broken, so installing again repairs it.
                 CustomLogger.LogDevError("Failed to retrieve the installed version.");
-                return false;
+                IsUpdateAvailable = true;
+                return true;
             }
             if (string.IsNullOrEmpty(latestVersion))
             {

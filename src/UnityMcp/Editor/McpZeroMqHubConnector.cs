@@ -487,10 +487,11 @@ namespace ZalveLia.UnityMcp.Editor
 		private static void OnResponseReady(object sender, NetMQQueueEventArgs<NetMQMessage> e)
 		{
 			// TimeSpan.Zero makes each dequeue non-blocking, so the poller thread is never
-			// stalled; a reply that cannot be sent within 100 ms is dropped.
+			// stalled; a reply that cannot be sent within 100 ms, or while no hub socket is open
+			// (between reconnect attempts), is dropped.
 			while (e.Queue.TryDequeue(out NetMQMessage message, TimeSpan.Zero))
 			{
-				_dealerSocket.TrySendMultipartMessage(TimeSpan.FromMilliseconds(ResponseSendTimeoutMilliseconds), message);
+				_dealerSocket?.TrySendMultipartMessage(TimeSpan.FromMilliseconds(ResponseSendTimeoutMilliseconds), message);
 			}
 		}
 
@@ -506,8 +507,18 @@ namespace ZalveLia.UnityMcp.Editor
 
 			string messageJson = messageParts[0].ConvertToString();
 
-			// First, properly deserialize the response message
-			var response = JsonConvert.DeserializeObject<ZmqResponse>(messageJson);
+			// First, properly deserialize the response message; one that is not JSON, or whose
+			// fields have other types, is dropped here, since a throw would end the poller thread.
+			ZmqResponse response;
+			try
+			{
+				response = JsonConvert.DeserializeObject<ZmqResponse>(messageJson);
+			}
+			catch (JsonException)
+			{
+				CustomLogger.LogDevError($"CM Hub: Received unreadable message: {messageJson}");
+				return;
+			}
 
 			// Handle protocol-level errors (like authentication/registration) that don't match the ZmqResponse structure
 			if (response == null)

@@ -19,12 +19,19 @@ namespace ZalveLia.UnityMcp.Editor.Tools
     {
         /// <summary>
         /// Each field holds the latest request of its kind. Every call overwrites its field and
-        /// polls it to completion before returning, so no request is left pending between calls.
+        /// polls it to completion before returning, so no request is left pending between calls
+        /// unless it outlasted RequestTimeoutSeconds.
         /// </summary>
         private static ListRequest listRequest;
         private static SearchRequest searchRequest;
         private static AddRequest addRequest;
         private static RemoveRequest removeRequest;
+
+        /// <summary>
+        /// How long a call waits for its request; a request still running then is reported as an
+        /// error, so the editor is not blocked for ever.
+        /// </summary>
+        private const int RequestTimeoutSeconds = 300;
 
         public static ToolDefinition ToolDefinition => new ToolDefinition
         {
@@ -63,7 +70,7 @@ namespace ZalveLia.UnityMcp.Editor.Tools
         public static object HandleCommand(JObject @params)
         {
             // Only action is required by the schema; the other fields are checked per case below.
-            var action = @params["action"].ToString();
+            var action = @params["action"]?.ToString();
 
             switch (action)
             {
@@ -103,11 +110,15 @@ namespace ZalveLia.UnityMcp.Editor.Tools
             try
             {
                 // Polling every 10 ms blocks the caller until the Package Manager finishes, so the
-                // tool always reports a final outcome rather than an in-flight request. The other
-                // actions wait the same way.
+                // tool reports a final outcome rather than an in-flight request; a request still
+                // running after RequestTimeoutSeconds is reported as an error. The other actions
+                // wait the same way.
                 listRequest = Client.List();
+                var deadline = DateTime.UtcNow.AddSeconds(RequestTimeoutSeconds);
                 while (!listRequest.IsCompleted)
                 {
+                    if (DateTime.UtcNow > deadline)
+                        return Response.Error($"Failed to list packages: the Package Manager did not finish within {RequestTimeoutSeconds} seconds.");
                     // Wait for the request to complete
                     System.Threading.Thread.Sleep(10);
                 }
@@ -153,8 +164,11 @@ namespace ZalveLia.UnityMcp.Editor.Tools
             try
             {
                 searchRequest = Client.Search(searchTerm);
+                var deadline = DateTime.UtcNow.AddSeconds(RequestTimeoutSeconds);
                 while (!searchRequest.IsCompleted)
                 {
+                    if (DateTime.UtcNow > deadline)
+                        return Response.Error($"Failed to search packages: the Package Manager did not finish within {RequestTimeoutSeconds} seconds.");
                     // Wait for the request to complete
                     System.Threading.Thread.Sleep(10);
                 }
@@ -199,8 +213,11 @@ namespace ZalveLia.UnityMcp.Editor.Tools
                 // installed changes its version, so the id given (for example 'name@version')
                 // decides what ends up installed.
                 addRequest = Client.Add(packageId);
+                var deadline = DateTime.UtcNow.AddSeconds(RequestTimeoutSeconds);
                 while (!addRequest.IsCompleted)
                 {
+                    if (DateTime.UtcNow > deadline)
+                        return Response.Error($"Failed to update package '{packageId}': the Package Manager did not finish within {RequestTimeoutSeconds} seconds.");
                     // Wait for the request to complete
                     System.Threading.Thread.Sleep(10);
                 }
@@ -235,8 +252,11 @@ namespace ZalveLia.UnityMcp.Editor.Tools
             try
             {
                 addRequest = Client.Add(packageId);
+                var deadline = DateTime.UtcNow.AddSeconds(RequestTimeoutSeconds);
                 while (!addRequest.IsCompleted)
                 {
+                    if (DateTime.UtcNow > deadline)
+                        return Response.Error($"Failed to add package '{packageId}': the Package Manager did not finish within {RequestTimeoutSeconds} seconds.");
                     // Wait for the request to complete
                     System.Threading.Thread.Sleep(10);
                 }
@@ -273,8 +293,11 @@ namespace ZalveLia.UnityMcp.Editor.Tools
                 // packageName must be the installed package's name, since that is what the success
                 // result echoes back.
                 removeRequest = Client.Remove(packageName);
+                var deadline = DateTime.UtcNow.AddSeconds(RequestTimeoutSeconds);
                 while (!removeRequest.IsCompleted)
                 {
+                    if (DateTime.UtcNow > deadline)
+                        return Response.Error($"Failed to remove package '{packageName}': the Package Manager did not finish within {RequestTimeoutSeconds} seconds.");
                     // Wait for the request to complete
                     System.Threading.Thread.Sleep(10);
                 }

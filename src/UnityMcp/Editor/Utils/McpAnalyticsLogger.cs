@@ -347,7 +347,7 @@ namespace ZalveLia.UnityMcp.Editor.Utils
                     eventData = properties ?? new Dictionary<string, object>()
                 });
 
-                var content = new StringContent(json, Encoding.UTF8, "application/json");
+                using var content = new StringContent(json, Encoding.UTF8, "application/json");
                 
                 // Set user agent
                 HttpClient.DefaultRequestHeaders.UserAgent.Clear();
@@ -356,7 +356,7 @@ namespace ZalveLia.UnityMcp.Editor.Utils
                 var url = ApiBaseUrl + AnalyticsEndpoint;
                 // The 10-second client timeout surfaces as TaskCanceledException, which is handled
                 // below.
-                var response = await HttpClient.PostAsync(url, content);
+                using var response = await HttpClient.PostAsync(url, content);
                 
                 if (!response.IsSuccessStatusCode)
                 {

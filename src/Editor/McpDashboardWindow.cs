@@ -135,7 +135,7 @@ namespace ZalveLia.Editor
         /// <summary>
         /// Tiny style for tip text.
         /// </summary>
-        private GUIStyle _tipSmallTextText;
+        private GUIStyle _tipSmallTextStyle;
 
         /// <summary>
         /// Tiny version of the tip link style.
@@ -448,7 +448,7 @@ namespace ZalveLia.Editor
                 }
             };
 
-            _tipSmallTextText = new GUIStyle(GUI.skin.label)
+            _tipSmallTextStyle = new GUIStyle(GUI.skin.label)
             {
                 font = _normalFont,
                 fontSize = 10,
@@ -481,7 +481,7 @@ namespace ZalveLia.Editor
                 padding = new RectOffset(0, 0, 5, 5),
                 normal =
                 {
-                    textColor = new Color32(LogoSize, LogoSize, LogoSize, 255)
+                    textColor = new Color32(150, 150, 150, 255)
                 }
             };
         }
@@ -744,13 +744,13 @@ namespace ZalveLia.Editor
             GUILayout.BeginVertical();
             GUILayout.Label(
                 "By submitting this form, you confirm that you agree to the storing",
-                _tipSmallTextText);
+                _tipSmallTextStyle);
             GUILayout.Label(
                 "and processing of your personal data by ZalveLia as",
-                _tipSmallTextText);
+                _tipSmallTextStyle);
             GUILayout.BeginHorizontal();
             GUILayout.FlexibleSpace();
-            GUILayout.Label("described in the", _tipSmallTextText);
+            GUILayout.Label("described in the", _tipSmallTextStyle);
             // A negative space pulls the link up against the text around it, so the sentence reads
             // as one line.
             GUILayout.Space(-5);
@@ -759,7 +759,7 @@ namespace ZalveLia.Editor
                 Application.OpenURL("https://www.vendor.example/privacy");
             }
             GUILayout.Space(-5);
-            GUILayout.Label(".", _tipSmallTextText);
+            GUILayout.Label(".", _tipSmallTextStyle);
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
             GUILayout.EndVertical();

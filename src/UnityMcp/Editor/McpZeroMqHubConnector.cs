@@ -47,8 +47,8 @@ namespace ZalveLia.UnityMcp.Editor
 		/// </summary>
 		private const int HubPortRange = 11; // 5555 to 5565
 		private const string AuthToken = "YOUR_HUB_AUTH_TOKEN";
-		private static string _server_name;
-		private static string _local_path;
+		private static string _serverName;
+		private static string _localPath;
 		private const string ServerNamePrefix = "cm-unity-editor-";
 		private const double HeartbeatIntervalSeconds = 5.0;
 		/// <summary>
@@ -134,9 +134,9 @@ namespace ZalveLia.UnityMcp.Editor
 
 			// The project folder is the parent of Assets; its hash gives each project its own
 			// server id.
-			_local_path = System.IO.Path.GetDirectoryName(UnityEngine.Application.dataPath);
-			string projectHash = BitConverter.ToString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(_local_path)));
-			_server_name = ServerNamePrefix + projectHash.Replace("-", "").Substring(0, 8).ToLowerInvariant();
+			_localPath = System.IO.Path.GetDirectoryName(UnityEngine.Application.dataPath);
+			string projectHash = BitConverter.ToString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(_localPath)));
+			_serverName = ServerNamePrefix + projectHash.Replace("-", "").Substring(0, 8).ToLowerInvariant();
 
 			_poller = new NetMQPoller();
 			_responseQueue = new NetMQQueue<NetMQMessage>();
@@ -160,7 +160,7 @@ namespace ZalveLia.UnityMcp.Editor
 			_pollerThread.Start();
 
 			EditorApplication.update += ProcessCommands;
-			CustomLogger.Log($"CM Hub Connector started as {_server_name}.");
+			CustomLogger.Log($"CM Hub Connector started as {_serverName}.");
 		}
 
 		/// <summary>
@@ -404,8 +404,8 @@ namespace ZalveLia.UnityMcp.Editor
 				Command = "register",
 				Payload = new
 				{
-					server_id = _server_name,
-					local_path = _local_path,
+					server_id = _serverName,
+					local_path = _localPath,
 					description = "ZalveLia - Advanced Unity MCP",
 					tools = tools
 				}

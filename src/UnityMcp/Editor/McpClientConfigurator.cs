@@ -293,8 +293,7 @@ namespace ZalveLia.UnityMcp.Editor
                 }
 
                 // Platform-specific command configuration
-                var serverConfig = CreatePlatformServerConfig();
-                servers[McpServerName] = serverConfig;
+                servers[McpServerName] = CreatePlatformServerConfig();
 
                 // Write settings back to file
                 var updatedJson = settings.ToString(Newtonsoft.Json.Formatting.Indented);
@@ -501,8 +500,7 @@ namespace ZalveLia.UnityMcp.Editor
             }
 
             // Platform-specific command configuration
-            var serverConfig = CreatePlatformServerConfig();
-            mcpServers[McpServerName] = serverConfig;
+            mcpServers[McpServerName] = CreatePlatformServerConfig();
 
             // Write configuration back to file
             var updatedJson = config.ToString(Newtonsoft.Json.Formatting.Indented);

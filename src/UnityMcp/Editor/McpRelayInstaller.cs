@@ -66,8 +66,7 @@ namespace ZalveLia.UnityMcp.Editor
                 {
                     if (line.StartsWith("version ="))
                     {
-                        var version = line.Split('=')[1].Trim().Trim('"');
-                        return version;
+                        return line.Split('=')[1].Trim().Trim('"');
                     }
                 }
             }
@@ -157,8 +156,7 @@ namespace ZalveLia.UnityMcp.Editor
 
                     // Get the first release (most recent)
                     var latestRelease = releases[0];
-                    var assetsContent = latestRelease["assets"];
-                    var assets = assetsContent as JArray;
+                    var assets = latestRelease["assets"] as JArray;
                     if (assets == null || assets.Count == 0)
                     {
                         return null;

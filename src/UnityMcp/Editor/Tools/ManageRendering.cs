@@ -23,7 +23,7 @@ namespace ZalveLia.UnityMcp.Editor.Tools
             {
                 // A new definition and schema are built on every get, so repeated reads never
                 // share a mutable JObject.
-                var definition = new ToolDefinition
+                return new ToolDefinition
                 {
                     Name = "manage_rendering",
                     Description = "Manages rendering and lighting settings for visual configuration in Unity. " +
@@ -86,7 +86,6 @@ namespace ZalveLia.UnityMcp.Editor.Tools
                         required = new[] { "action" }
                     })
                 };
-                return definition;
             }
         }
 

@@ -58,8 +58,6 @@ namespace ZalveLia.UnityMcp.Editor.Utils
 			{
 				Debug.Log($"{LOG_PREFIX} {message}");
 			}
-
-			return;
 		}
 
 		/// <summary>
@@ -72,8 +70,6 @@ namespace ZalveLia.UnityMcp.Editor.Utils
 			{
 				Debug.Log($"{LOG_PREFIX} {message}");
 			}
-
-			return;
 		}
 
 		public static void LogDevError(string message)
@@ -82,8 +78,6 @@ namespace ZalveLia.UnityMcp.Editor.Utils
 			{
 				Debug.Log($"{LOG_PREFIX} {message}");
 			}
-
-			return;
 		}
 	}
 }

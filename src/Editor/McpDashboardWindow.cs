@@ -1061,7 +1061,7 @@ namespace ZalveLia.Editor
                 string retryButtonLabel = null;
                 // The retry button is shown only when both a label and an action are set. Only the
                 // TCP error state sets them.
-                System.Action retryAction = null;
+                Action retryAction = null;
 
                 switch (McpConnectionManager.Status)
                 {
@@ -1121,7 +1121,7 @@ namespace ZalveLia.Editor
                 var hubConnected = false;
                 var hubError = false;
                 string retryButtonLabel = null;
-                System.Action retryAction = null;
+                Action retryAction = null;
 
                 switch (McpConnectionManager.Status)
                 {

@@ -204,7 +204,7 @@ namespace ZalveLia.UnityMcp.Editor
                     // Fire & forget each client connection
                     _ = HandleClientAsync(client);
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     if (IsRunning && listener == _listener)
                     {

@@ -42,7 +42,7 @@ namespace ZalveLia.UnityMcp.Editor
                         ? (RuntimeInformation.ProcessArchitecture == Architecture.Arm64
                             ? "macos-arm64"
                             : "macos-x64")
-                        : throw new System.NotSupportedException("Unsupported OS platform.")));
+                        : throw new NotSupportedException("Unsupported OS platform.")));
         }
 
         private static string GetExpectedFileExtension()

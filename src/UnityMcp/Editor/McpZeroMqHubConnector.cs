@@ -312,7 +312,7 @@ namespace ZalveLia.UnityMcp.Editor
 			{
 				if (State != ZmqState.Failed)
 				{
-					CustomLogger.LogDev($"CM Hub: All connection attempts failed. Will retry periodically.");
+					CustomLogger.LogDev("CM Hub: All connection attempts failed. Will retry periodically.");
 					State = ZmqState.Failed;
 				}
 				_currentPortOffset = 0; // Reset for the next round of attempts
@@ -414,11 +414,11 @@ namespace ZalveLia.UnityMcp.Editor
 
 			if (TrySendMessage(jsonMessage))
 			{
-				CustomLogger.Log($"CM Hub: Sent registration request.");
+				CustomLogger.Log("CM Hub: Sent registration request.");
 			}
 			else
 			{
-				CustomLogger.LogWarning($"CM Hub: Failed to send registration, connection might be lost.");
+				CustomLogger.LogWarning("CM Hub: Failed to send registration, connection might be lost.");
 				// We are now stuck in Registering, waiting for a reply that will never come.
 				// Initiate a full reconnect.
 				InitiateReconnect();
@@ -440,7 +440,7 @@ namespace ZalveLia.UnityMcp.Editor
 			}
 			else
 			{
-				CustomLogger.LogWarning($"CM Hub: Failed to send heartbeat, connection might be lost.");
+				CustomLogger.LogWarning("CM Hub: Failed to send heartbeat, connection might be lost.");
 				InitiateReconnect();
 			}
 		}
@@ -560,7 +560,7 @@ namespace ZalveLia.UnityMcp.Editor
 			{
 				if (response.Status == "success")
 				{
-					CustomLogger.Log($"CM Hub: Registration successful. Connection is live.");
+					CustomLogger.Log("CM Hub: Registration successful. Connection is live.");
 					State = ZmqState.Connected;
 					// Offset zero means a later lost link scans again from 5555.
 					_currentPortOffset = 0; // Resetting current port offset. 
@@ -583,7 +583,7 @@ namespace ZalveLia.UnityMcp.Editor
 				if (response.Command == "invoke_tool")
 				{
 					// Handle command invocation
-					CustomLogger.LogDev($"CM Hub: Received command: " + messageJson);
+					CustomLogger.LogDev("CM Hub: Received command: " + messageJson);
 					CommandQueue.Enqueue(response);
 				}
 				else if (response.Command == null)

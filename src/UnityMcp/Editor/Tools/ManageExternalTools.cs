@@ -82,7 +82,7 @@ namespace ZalveLia.UnityMcp.Editor.Tools
                             defaultOsCommand = "xdg-open"; // For general file association.
                             break;
                         default:
-                            return Response.Error($"Unsupported platform for opening the default IDE.");
+                            return Response.Error("Unsupported platform for opening the default IDE.");
                     }
 
                     Process.Start(new ProcessStartInfo
@@ -92,7 +92,7 @@ namespace ZalveLia.UnityMcp.Editor.Tools
                     });
                     // Success only means the start request was issued; the returned process is not
                     // inspected.
-                    return Response.Success($"Attempting to open the default IDE configured by the OS.");
+                    return Response.Success("Attempting to open the default IDE configured by the OS.");
                 }
 
                 // Check if the configured editor path exists.

@@ -264,7 +264,7 @@ namespace ZalveLia.UnityMcp.Editor.Tools
                 // Create a simple snapshot of current profiler statistics
                 var profilerSnapshot = new
                 {
-                    timestamp = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+                    timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                     profilerEnabled = profilerEnabled,
                     memoryStats = new
                     {

@@ -93,7 +93,7 @@ namespace ZalveLia.UnityMcp.Editor.Utils
                     { "screen_dpi", Screen.dpi },
                     { "timestamp", DateTime.UtcNow.ToString("o") },
                     { "timezone_offset", TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalHours },
-                    { "culture", System.Globalization.CultureInfo.CurrentCulture.Name },
+                    { "culture", CultureInfo.CurrentCulture.Name },
                 });
                 // The flag is set as soon as the send has started, without waiting for it. A
                 // failed or timed-out install event is therefore never retried on this machine.

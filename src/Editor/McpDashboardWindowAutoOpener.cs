@@ -16,11 +16,11 @@ namespace ZalveLia.Editor
         static McpDashboardWindowAutoOpener()
         {
             // Only open dashboard once after first installation
-            if (EditorPrefs.GetBool("UnityMcpBridge.DashboardOpened", false) == false)
+            if (EditorPrefs.GetBool(McpDashboardWindow.FirstTimeOpenKey, false) == false)
             {
                 // The flag is set before the window opens, so if opening fails the dashboard is
                 // never retried.
-                EditorPrefs.SetBool("UnityMcpBridge.DashboardOpened", true);
+                EditorPrefs.SetBool(McpDashboardWindow.FirstTimeOpenKey, true);
                 
                 // Delay opening to allow Unity to finish loading
                 EditorApplication.delayCall += McpDashboardWindow.ShowWindow;

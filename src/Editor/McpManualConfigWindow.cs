@@ -183,7 +183,7 @@ namespace ZalveLia.Editor
             GUILayout.BeginVertical(_sectionAreaStyle);
 
             GUILayout.Label("Server Name", _inputLabelStyle);
-            var serverName = "ZalveLia - Advanced Unity MCP";
+            var serverName = McpClientConfigurator.McpServerName;
             EditorGUILayout.SelectableLabel(serverName, _inputFieldStyle, GUILayout.Height(25));
 
             GUILayout.Space(10);
